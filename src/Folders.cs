@@ -199,10 +199,10 @@ namespace SsmsVirtualFolders
 
                     if (conn.State == ConnectionState.Open)
                     {
-                        // The snapshot taken at load time is the baseline, not the table's current
-                        // contents. A folder changed elsewhere after loading is compared against
-                        // the old values. This also throws if the initial load never filled
-                        // _foldersDS.
+                        // The baseline is what was loaded, renewed by each save below, not the
+                        // table's current contents. A folder changed elsewhere after loading is
+                        // compared against the old values. This also throws if the initial load
+                        // never filled _foldersDS.
                         List<(string folderName, string navigationContext, string match, bool shared, bool universal, string color)> folderListDatabase = _foldersDS.Tables[0].Select().AsEnumerable().Select(
                                         p => (p["foldername"].ToString(),
                                     p["navigationContext"].ToString(),
@@ -210,6 +210,7 @@ namespace SsmsVirtualFolders
                                      (Boolean)p["shared"],
                                      (Boolean)p["universal"],
                                      p["color"].ToString())).ToList();
+                        var baseline = folderListDatabase.ToList();
 
 
                         // These four names are skipped, so entries under them in _folderList are
@@ -264,6 +265,8 @@ namespace SsmsVirtualFolders
                                 try
                                 {
                                     cmd.ExecuteNonQuery();
+                                    baseline.RemoveAll(x => x.folderName == folder.folderName && x.navigationContext == folder.navigationContext);
+                                    baseline.Add((folder.folderName, folder.navigationContext, folder.match, folder.shared, folder.universal, folder.color ?? ""));
                                 }
                                 catch (Exception ex)
                                 {
@@ -291,12 +294,20 @@ namespace SsmsVirtualFolders
                                 try
                                 {
                                     cmd.ExecuteNonQuery();
+                                    baseline.Remove(row);
                                 }
                                 catch (Exception ex)
                                 {
                                     MessageBox.Show(getErrorMessage(ex) + ":F07", _errorDialogTitle, MessageBoxButtons.OK);
                                 }
                             }
+                        }
+
+                        // The baseline follows what this save wrote, so the next save compares with it.
+                        _foldersDS.Tables[0].Rows.Clear();
+                        foreach (var row in baseline)
+                        {
+                            _foldersDS.Tables[0].Rows.Add(row.folderName, row.navigationContext, row.match, row.shared, row.universal, row.color);
                         }
                     }
 

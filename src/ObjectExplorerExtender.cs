@@ -25,14 +25,13 @@ namespace SsmsVirtualFolders
         {
             get;
         }
-        private List<(string Item1, string Item2, string Item3, bool Item4, bool Item5, TreeNode Item6, string Item7)> _folders = new List<(string Item1, string Item2, string Item3, bool Item4, bool Item5, TreeNode Item6, string Item7)>();
+        // Folders replaces its list when the stored folders arrive, so the current one is read each time.
+        private List<(string Item1, string Item2, string Item3, bool Item4, bool Item5, TreeNode Item6, string Item7)> _folders => Folders._folderList;
         public ObjectExplorerExtender(System.IServiceProvider package, VirtualFolderOptions options)
         {
             Package = package;
             Options = options;
             Folders = new Folders(this, options);
-            if (Folders._folderList != null)
-                _folders = Folders._folderList;
         }
         public bool IsDemoLicense()
         {
@@ -269,7 +268,8 @@ namespace SsmsVirtualFolders
         /// <summary>
         /// Gives the position where virtual folders are inserted under a container node. A result
         /// of -1 means no fixed position applies. Only the databases, tables, views and stored
-        /// procedures folders get an index.
+        /// procedures folders get an index. Inserts clamp it to the children's range, as .NET
+        /// Framework's TreeNodeCollection.Insert does (Mono's throws outside it).
         /// </summary>
         private int getUrnFolderIndex(string urnPath)
         {
@@ -482,7 +482,7 @@ namespace SsmsVirtualFolders
                             // Registers the new tree node with Folders, so the folder list keeps a
                             // reference to the node that is currently live.
                             Folders.AddOrUpdate(_folders[i].Item1, navigationContext, _folders[i].Item3, _folders[i].Item4, _folders[i].Item5, virtualFolderTreeNode, _folders[i].Item7);
-                            node.Nodes.Insert(folderNodeIndex++, virtualFolderTreeNode);
+                            node.Nodes.Insert(Math.Min(Math.Max(folderNodeIndex++, 0), node.Nodes.Count), virtualFolderTreeNode);
                             _count++;
                         }
                     }
@@ -505,7 +505,7 @@ namespace SsmsVirtualFolders
                     };
 
                     Folders.AddOrUpdate(folderName, navigationContext, virtualFolderTreeNode.Text, true, false, virtualFolderTreeNode, "");
-                    node.Nodes.Insert(folderNodeIndex++, virtualFolderTreeNode);
+                    node.Nodes.Insert(Math.Min(Math.Max(folderNodeIndex++, 0), node.Nodes.Count), virtualFolderTreeNode);
                 }
                 return folderNodeIndex;
             }
@@ -545,9 +545,9 @@ namespace SsmsVirtualFolders
                 //create SQL agent job category folders
                 int _count = 0;
 
-                // The job list is loaded asynchronously, so category lookups made during this pass
-                // may see a partly filled list.
-                Folders.retrieveJobsAsync(node);
+                // The job list is loaded before the jobs are grouped. It is awaited on a pool thread,
+                // so its continuation does not wait for this (UI) thread.
+                System.Threading.Tasks.Task.Run(() => Folders.retrieveJobsAsync(node)).Wait();
 
 
                 string SQLAgentJobName = "sqlagentjobsdisabled";
@@ -565,7 +565,7 @@ namespace SsmsVirtualFolders
                             SelectedImageKey = "VirtualFolder",
                         };
                         Folders.AddOrUpdate(SQLAgentJobName, navigationContext, "Disabled Jobs", true, false, sqlAgentJobTreeNode, "");
-                        node.Nodes.Insert(folderNodeIndex++, sqlAgentJobTreeNode);
+                        node.Nodes.Insert(Math.Min(Math.Max(folderNodeIndex++, 0), node.Nodes.Count), sqlAgentJobTreeNode);
                         _count++;
                     }
                 }
@@ -589,7 +589,7 @@ namespace SsmsVirtualFolders
                         };
                         Folders.AddOrUpdate(SQLAgentJobName, navigationContext, "Replication Jobs", true, false, sqlAgentJobTreeNode, "");
 
-                        node.Nodes.Insert(folderNodeIndex++, sqlAgentJobTreeNode);
+                        node.Nodes.Insert(Math.Min(Math.Max(folderNodeIndex++, 0), node.Nodes.Count), sqlAgentJobTreeNode);
                         _count++;
                     }
                 }
@@ -613,7 +613,7 @@ namespace SsmsVirtualFolders
                         };
                         Folders.AddOrUpdate(SQLAgentJobName, navigationContext, "Reporting Services Jobs", true, false, sqlAgentJobTreeNode, "");
 
-                        node.Nodes.Insert(folderNodeIndex++, sqlAgentJobTreeNode);
+                        node.Nodes.Insert(Math.Min(Math.Max(folderNodeIndex++, 0), node.Nodes.Count), sqlAgentJobTreeNode);
                         _count++;
                     }
                 }
@@ -679,10 +679,9 @@ namespace SsmsVirtualFolders
                             // name is the same, a node is not moved.
                             if (foldername != kvp.Key.Parent.Text)
                             {
-                                // Removing from node.Nodes does nothing when the child sits inside
-                                // a virtual folder. Adding it to the target folder then detaches
-                                // it from its old parent.
-                                node.Nodes.Remove(kvp.Key);
+                                // The node's own Remove detaches it from whichever folder holds
+                                // it, before it is added to the target folder.
+                                kvp.Key.Remove();
                                 node.Nodes[foldername].Nodes.Add(kvp.Key);
                                 _count++;
                             }
@@ -692,7 +691,7 @@ namespace SsmsVirtualFolders
                         {
                             // Nodes with no folder are moved back to the top level. Here Add
                             // appends them at the end.
-                            node.Nodes.Remove(kvp.Key);
+                            kvp.Key.Remove();
                             node.Nodes.Add(kvp.Key);
                             _count++;
                         }

@@ -277,7 +277,7 @@ namespace SsmsVirtualFolders
                         // Images are added under string keys, so folder nodes can refer to them by
                         // name. The colour keys must match the colour names stored with a folder,
                         // such as "Green".
-                        treeView.ImageList.Images.Add(DynamicFolderNodeTag, image);
+                        treeView.ImageList.Images.Add("DynamicVirtualFolder", image);
                     }
                     image = Constants.VirtualFolder;
                     if (image != null)
