@@ -16,6 +16,7 @@ namespace SsmsVirtualFolders
         public List<(string folderName, string navigationContext, string match, bool shared, bool universal, TreeNode treeNode, string color)> _folderList = new List<(string folderName, string navigationContext, string match, bool shared, bool universal, TreeNode treeNode, string color)>();
         public List<(string name, int enabled, string category)> _joblist = new List<(string name, int enabled, string category)>();
         private static string _errorDialogTitle;
+        private readonly object _saveLock = new object();
         private ObjectExplorerExtender _objectExplorerExtender;
 
         private string FolderStorageTable
@@ -182,6 +183,8 @@ namespace SsmsVirtualFolders
         {
             await Task.Run(() =>
             {
+                // Saves run one at a time, so each compares with the baseline the previous one left.
+                System.Threading.Monitor.Enter(_saveLock);
                 SqlConnection conn = retrieveFolderConnection();
 
                 try
@@ -321,6 +324,10 @@ namespace SsmsVirtualFolders
                 catch (Exception ex)
                 {
                     MessageBox.Show(getErrorMessage(ex) + ":F08", _errorDialogTitle, MessageBoxButtons.OK);
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(_saveLock);
                 }
             });
         }

@@ -328,7 +328,7 @@ namespace SsmsVirtualFolders
             {
                 // Editing a virtual folder's label in place is cancelled and the edit dialog is
                 // opened instead, so the folder name changes only through that dialog.
-                e.Node.EndEdit(true);
+                e.CancelEdit = true;
                 OnClickEditFolder(sender, e);
             }
         }
