@@ -3,10 +3,11 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build SsmsVirtualFolders.slnx -nologo -v quiet
-(cd stubs/SqlServer/bin/Debug/net48 && exec mono SqlServer.exe) &
-server=$!
-trap 'kill $server 2>/dev/null' EXIT
-sleep 2
+# The server keeps its data while it runs, so it stays up across SSMS restarts (stop: pkill -f SqlServer.exe).
+if ! pgrep -f "mono SqlServer.exe" >/dev/null; then
+    (cd stubs/SqlServer/bin/Debug/net48 && exec nohup mono SqlServer.exe >/dev/null 2>&1) &
+    sleep 2
+fi
 cd stubs/Ssms/bin/Debug/net48
 if [ -z "${DISPLAY:-}" ]; then
     xvfb-run -a -s "-screen 0 1280x1024x24" mono Ssms.exe

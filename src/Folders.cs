@@ -181,6 +181,8 @@ namespace SsmsVirtualFolders
         /// </summary>
         public async void SaveToDB()
         {
+            // The list is copied on the caller's (UI) thread, which goes on changing it while this saves.
+            var folderList = _folderList.ToList();
             await Task.Run(() =>
             {
                 // Saves run one at a time, so each compares with the baseline the previous one left.
@@ -216,10 +218,10 @@ namespace SsmsVirtualFolders
                         var baseline = folderListDatabase.ToList();
 
 
-                        // These four names are skipped, so entries under them in _folderList are
+                        // These four names are skipped, so entries under them in the list are
                         // never written. They are still counted as present when deleteRows is
                         // computed, so matching rows in the table survive.
-                        foreach (var folder in _folderList.Where(p => p.folderName != "dynamicfolder" &&
+                        foreach (var folder in folderList.Where(p => p.folderName != "dynamicfolder" &&
                             p.folderName != "sqlagentjobsdisabled" &&
                             p.folderName != "sqlagentjobsreplication" &&
                             p.folderName != "sqlagentjobsreportserver"))
@@ -283,7 +285,7 @@ namespace SsmsVirtualFolders
                         // and context. A universal folder that was stored under a different
                         // context keeps its own row, because its stored context is carried forward
                         // by AddOrUpdate.
-                        var deleteRows = folderListDatabase.Where(x => !_folderList.Any(x2 => x2.folderName == x.folderName && x2.navigationContext == x.navigationContext));
+                        var deleteRows = folderListDatabase.Where(x => !folderList.Any(x2 => x2.folderName == x.folderName && x2.navigationContext == x.navigationContext));
                         if (deleteRows.Count() > 0)
                         {
                             foreach (var row in deleteRows)

@@ -41,6 +41,19 @@ namespace SsmsStandIn
             ContextMenuStrip previous = ContextMenuStrip;
             var menu = new ContextMenuStrip();
             menu.Items.Add("Refresh");
+            // Items may arrive from a background task while the menu is open: lay it out again on
+            // the UI thread, as Mono doesn't resize an open menu by itself.
+            menu.ItemAdded += (sender, e) =>
+            {
+                if (menu.IsHandleCreated)
+                {
+                    menu.BeginInvoke(new System.Action(() =>
+                    {
+                        menu.PerformLayout();
+                        menu.Size = menu.GetPreferredSize(Size.Empty);
+                    }));
+                }
+            };
             ContextMenuStrip = menu;
             previous?.Dispose();
             menu.Show(screenPos);
