@@ -13,5 +13,7 @@ eval "timeout 1800 $run" 2>&1 | tee /tmp/vsf-tests.log
 status=${PIPESTATUS[0]}
 summary=$(grep -o "Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*" /tmp/vsf-tests.log | tail -1)
 read -r total errors failed skipped <<< "$(echo "$summary" | grep -o "[0-9]\+" | tr '\n' ' ')"
+# A run that ends without its summary (the runner crashed) counts as one failure.
+[ -n "$summary" ] || errors=1
 echo "$(( ${total:-0} - ${failed:-0} - ${skipped:-0} )) passed, $(( ${failed:-0} + ${errors:-0} )) failed"
 [ "$status" -eq 0 ] && [ -n "$summary" ]
