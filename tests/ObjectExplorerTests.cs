@@ -44,6 +44,7 @@ namespace SsmsVirtualFolders.Tests
             {
                 Assert.False(ssms.Options.Enabled);
                 Assert.Equal("AAAA-BBBB-CCCC-DDDD", ssms.Options.LicenseKey);
+                Assert.EndsWith(" - INVALID LICENSE", ssms.Options.GetToolStripItemText());
             }
         }
 
@@ -69,10 +70,8 @@ namespace SsmsVirtualFolders.Tests
             using (var ssms = new Ssms(Ssms.Settings(new { Enabled = true })))
             {
                 TreeNode tables = ssms.Expand("Databases/Sales/Tables");
-                ssms.AnswerFolderDialog("Staging", "stage.%", "Green");
-                ssms.Click(tables, "New Virtual Folder");
-                ssms.AnswerFolderDialog("Order data", "%Order%;%.Customers", "Blue", universal: true);
-                ssms.Click(tables, "New Virtual Folder");
+                ssms.NewFolder(tables, "Staging", "stage.%", "Green");
+                ssms.NewFolder(tables, "Order data", "%Order%;%.Customers", "Blue", universal: true);
 
                 Assert.Equal(new[] { "System Tables", "FileTables", "External Tables", "Order data", "Staging", "(Click here to filter)", "Graph Tables", "dbo.Products", "hr.Employees" }, ssms.Children(tables));
                 // An object that fits several folders goes to the first by name.
@@ -95,8 +94,7 @@ namespace SsmsVirtualFolders.Tests
             using (var ssms = new Ssms(Ssms.Settings(new { Enabled = true })))
             {
                 TreeNode tables = ssms.Expand("Databases/Sales/Tables");
-                ssms.AnswerFolderDialog("Staging", "stage.%", "Green");
-                ssms.Click(tables, "New Virtual Folder");
+                ssms.NewFolder(tables, "Staging", "stage.%", "Green");
                 TreeNode staging = ssms.Node("Databases/Sales/Tables/Staging");
                 Assert.Equal(new[] { "Edit Virtual Folder", "Delete Virtual Folder" }, ssms.Menu(staging).Skip(3));
 
@@ -121,8 +119,7 @@ namespace SsmsVirtualFolders.Tests
             using (var ssms = new Ssms(Ssms.Settings(new { Enabled = true })))
             {
                 TreeNode tables = ssms.Expand("Databases/Sales/Tables");
-                ssms.AnswerFolderDialog("Staging", "stage.%");
-                ssms.Click(tables, "New Virtual Folder");
+                ssms.NewFolder(tables, "Staging", "stage.%");
                 ssms.Click(ssms.Node("Databases/Sales/Tables/Staging"), "Delete Virtual Folder");
                 Assert.DoesNotContain("Staging", ssms.Children(tables));
                 Assert.Contains("stage.ImportOrders", ssms.Children(tables));
@@ -156,8 +153,7 @@ namespace SsmsVirtualFolders.Tests
             using (var ssms = new Ssms(Ssms.Settings(new { Enabled = true })))
             {
                 TreeNode tables = ssms.Expand("Databases/Sales/Tables");
-                ssms.AnswerFolderDialog("Staging", "stage.%");
-                ssms.Click(tables, "New Virtual Folder");
+                ssms.NewFolder(tables, "Staging", "stage.%");
                 TreeNode staging = ssms.Node("Databases/Sales/Tables/Staging");
                 TreeNode products = ssms.Node("Databases/Sales/Tables/dbo.Products");
                 Point drop = ssms.Run(() => ssms.Tree.PointToScreen(new Point(staging.Bounds.X + 5, staging.Bounds.Y + 5)));

@@ -92,23 +92,6 @@ namespace SsmsVirtualFolders.Tests
         }
 
         [Fact]
-        public void KeyThatTheServiceRefusesDisablesTheAddIn()
-        {
-            var options = new VirtualFolderOptions();
-            options.InitializeDemoLicense();
-            options.Enabled = true;
-            using (var dialogs = new Dialogs())
-            {
-                options.LicenseKey = "AAAA-BBBB-CCCC-DDDD";
-                Assert.Contains(Constants.txtDescriptionLicenseIsInvalid, Assert.Single(dialogs.Seen));
-            }
-            Assert.False(options.LicenseValid);
-            Assert.False(options.IsDemoLicense());
-            Assert.False(options.Enabled);
-            Assert.EndsWith(" - INVALID LICENSE", options.GetToolStripItemText());
-        }
-
-        [Fact]
         public void EnablingIsRefusedWithStatusTwo()
         {
             var options = new VirtualFolderOptions();

@@ -64,8 +64,7 @@ namespace SsmsVirtualFolders.Tests
             string settings = Ssms.Settings(new { Enabled = true, FolderStorageConnectionString = Storage });
             using (var ssms = Start(settings))
             {
-                ssms.AnswerFolderDialog("Staging", "stage.%", "Green");
-                ssms.Click(ssms.Expand("Databases/Sales/Tables"), "New Virtual Folder");
+                ssms.NewFolder(ssms.Expand("Databases/Sales/Tables"), "Staging", "stage.%", "Green");
                 Ssms.Until(() => StoredFolders().Length == 1);
                 Assert.Equal("Staging stage.% " + Environment.MachineName, StoredFolders()[0]);
                 string context = ssms.Extender.GetNavigationContext(ssms.Node("Databases/Sales/Tables"));
@@ -91,10 +90,8 @@ namespace SsmsVirtualFolders.Tests
             using (var ssms = Start(settings))
             {
                 TreeNode tables = ssms.Expand("Databases/Sales/Tables");
-                ssms.AnswerFolderDialog("Staging", "stage.%");
-                ssms.Click(tables, "New Virtual Folder");
-                ssms.AnswerFolderDialog("Temporary", "hr.%");
-                ssms.Click(tables, "New Virtual Folder");
+                ssms.NewFolder(tables, "Staging", "stage.%");
+                ssms.NewFolder(tables, "Temporary", "hr.%");
                 Ssms.Until(() => StoredFolders().Length == 2);
                 ssms.Click(ssms.Node("Databases/Sales/Tables/Temporary"), "Delete Virtual Folder");
                 Ssms.Until(() => StoredFolders().Length == 1);
@@ -156,8 +153,7 @@ namespace SsmsVirtualFolders.Tests
             using (var ssms = new Ssms(Ssms.Settings(new { Enabled = true, FolderStorageConnectionString = "Server=127.0.0.1,1;Database=DBA;User Id=sa;Password=x;Encrypt=False;Connect Timeout=2" })))
             {
                 Assert.DoesNotContain("connected", ssms.Options.FolderStorageConnectionResult);
-                ssms.AnswerFolderDialog("Staging", "stage.%");
-                ssms.Click(ssms.Expand("Databases/Sales/Tables"), "New Virtual Folder");
+                ssms.NewFolder(ssms.Expand("Databases/Sales/Tables"), "Staging", "stage.%");
                 Assert.Equal(2, ssms.Children(ssms.Node("Databases/Sales/Tables/Staging")).Length);
 
                 TreeNode jobs = ssms.Expand("SQL Server Agent/Jobs");

@@ -161,6 +161,13 @@ namespace SsmsVirtualFolders.Tests
             };
         }
 
+        /// <summary>Makes a virtual folder through the container's New Virtual Folder.</summary>
+        public void NewFolder(TreeNode container, string name, string match, string color = "", bool universal = false)
+        {
+            AnswerFolderDialog(name, match, color, universal: universal);
+            Click(container, "New Virtual Folder");
+        }
+
         public static void Until(Func<bool> condition, int milliseconds = 15000)
         {
             var watch = System.Diagnostics.Stopwatch.StartNew();

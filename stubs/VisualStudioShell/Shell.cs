@@ -105,7 +105,7 @@ namespace Microsoft.VisualStudio.Shell
     /// </summary>
     public class DialogPage
     {
-        public static string SettingsFolder
+        private static string SettingsFolder
         {
             get
             {
