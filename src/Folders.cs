@@ -185,9 +185,9 @@ namespace SsmsVirtualFolders
             var folderList = _folderList.ToList();
             await Task.Run(() =>
             {
+                SqlConnection conn = retrieveFolderConnection();
                 // Saves run one at a time, so each compares with the baseline the previous one left.
                 System.Threading.Monitor.Enter(_saveLock);
-                SqlConnection conn = retrieveFolderConnection();
 
                 try
                 {
