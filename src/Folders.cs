@@ -18,6 +18,7 @@ namespace SsmsVirtualFolders
         private static string _errorDialogTitle;
         private readonly object _saveLock = new object();
         private ObjectExplorerExtender _objectExplorerExtender;
+        private Task _loading;
 
         private string FolderStorageTable
         {
@@ -33,9 +34,9 @@ namespace SsmsVirtualFolders
             _options = options;
             _errorDialogTitle = _options.ProductName + " Database Error";
 
-            // Loading is started without awaiting it. Calls to FindIndex, AddOrUpdate or SaveToDB
-            // made right after construction can therefore see an empty list and a null _foldersDS.
-            _ = retrieveFoldersAsync();
+            // Loading is started without awaiting it. Calls to FindIndex or AddOrUpdate made right
+            // after construction can therefore see an empty list; SaveToDB waits for the load.
+            _loading = retrieveFoldersAsync();
         }
 
         private SqlConnection retrieveFolderConnection()
@@ -104,22 +105,25 @@ namespace SsmsVirtualFolders
                         cmd.Dispose();
 
                         // Each loaded row gets a fresh TreeNode named and labelled with the folder
-                        // name. The list is replaced as a whole, so tuples added before this runs
-                        // on the worker thread are discarded. Casting shared and universal to
-                        // Boolean throws on a NULL in either column, and the outer catch then
-                        // reports it as F03.
+                        // name. Tuples added before this runs on the worker thread are kept after
+                        // the loaded ones. Casting shared and universal to Boolean throws on a NULL
+                        // in either column, and the outer catch then reports it as F03.
                         _folderList = _foldersDS.Tables[0].Select().AsEnumerable().Select(p =>
                             (p["foldername"].ToString(),
                             p["navigationContext"].ToString(),
                             p["match"].ToString(),
                              (Boolean)p["shared"],
                             (Boolean)p["universal"],
-                            new TreeNode() { Name = p["foldername"].ToString(), Text = p["foldername"].ToString() }, p["color"].ToString())).ToList();
+                            new TreeNode() { Name = p["foldername"].ToString(), Text = p["foldername"].ToString() }, p["color"].ToString())).Concat(_folderList).ToList();
                     }
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show(getErrorMessage(ex) + ":F03", _errorDialogTitle, MessageBoxButtons.OK);
+                }
+                finally
+                {
+                    conn.Dispose();
                 }
             });
        }
@@ -172,6 +176,7 @@ namespace SsmsVirtualFolders
                         MessageBox.Show(getErrorMessage(ex) + ":F05", _errorDialogTitle, MessageBoxButtons.OK);
                     }
                 }
+                conn.Dispose();
             });
         }
 
@@ -181,6 +186,7 @@ namespace SsmsVirtualFolders
         /// </summary>
         public async void SaveToDB()
         {
+            await _loading;
             // The list is copied on the caller's (UI) thread, which goes on changing it while this saves.
             var folderList = _folderList.ToList();
             await Task.Run(() =>
@@ -316,8 +322,7 @@ namespace SsmsVirtualFolders
                         }
                     }
 
-                    // The connection is closed only on the normal path. If an exception reaches
-                    // the F08 catch, the connection is left as it was.
+                    // The connection is closed here on the normal path, and disposed below on any.
                     if (conn.State == ConnectionState.Open)
                     {
                         conn.Close();
@@ -329,6 +334,7 @@ namespace SsmsVirtualFolders
                 }
                 finally
                 {
+                    conn.Dispose();
                     System.Threading.Monitor.Exit(_saveLock);
                 }
             });

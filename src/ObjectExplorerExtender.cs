@@ -659,7 +659,7 @@ namespace SsmsVirtualFolders
 
             void _supressCategoryFolders()
             {
-                _folders.RemoveAll(x => x.Item1 == SQLAgentJobNodeTag);
+                _folders.RemoveAll(x => IsSQLAgentJobVirtualFolder(x.Item1));
             }
             int _groupNodesToFolders()
             {

@@ -124,8 +124,8 @@ namespace SsmsVirtualFolders
                 }
                 else
                 {
-                    // Create new virtual folder entry
-                    _objectExplorerExtender.Folders.AddOrUpdate(folder, navigationcontext, $"%{current}%",
+                    // Create new virtual folder entry, with the exact object text as its pattern
+                    _objectExplorerExtender.Folders.AddOrUpdate(folder, navigationcontext, current ?? "",
                         true, false, virtualFolderNode, "Green");
                 }
 
@@ -549,9 +549,9 @@ namespace SsmsVirtualFolders
         }
         async Task AddContextMenuDatabaseStatisticsAsync(TreeNode node, ToolStripItemCollection Items)
         {
-			// The query runs on a pool thread while the menu opens, so the items are added after
-			// the Opening event has returned and may arrive once the menu is already shown.
-			await Task.Run(() =>
+			// The query runs on a pool thread while the menu opens, so the items are added on the
+			// main thread after the Opening event has returned and may arrive once the menu is shown.
+			await Task.Run(async () =>
 			{
                 try
                 {
@@ -559,9 +559,8 @@ namespace SsmsVirtualFolders
                     {
                         // The query reports data and log files only (type 0 and 1), largest type
                         // first. Sizes are in 8 KB pages, so size/128.0 gives MB; for example
-                        // 256000 pages is 2000 MB and prints as 1.95 GB. The free-space branch has
-                        // no /1024, so a value over 1000 keeps the MB figure with a GB suffix.
-                        string query = "SELECT type, name, concat(cast(type_desc as char(4)), ': ',name collate database_default,', ', case when ceiling(size/128.0) > 1000 then concat(cast(ceiling(size/128.0)/1024 as numeric(15,2)),' GB') else concat(ceiling(size/128.0),' MB')end,', Free: ',case when ceiling(size/128.0 - CAST(FILEPROPERTY(name, 'SpaceUsed') AS INT)/128.0) > 1000 then concat(ceiling(size/128.0 - CAST(FILEPROPERTY(name, 'SpaceUsed') AS INT)/128.0),' GB') else concat(ceiling(size/128.0 - CAST(FILEPROPERTY(name, 'SpaceUsed') AS INT)/128.0) ,' MB') end)  as capacity FROM sys.database_files WHERE type IN (0,1) ORDER BY 1 DESC, 2; ";
+                        // 256000 pages is 2000 MB and prints as 1.95 GB. Free space is shown the same way.
+                        string query = "SELECT type, name, concat(cast(type_desc as char(4)), ': ',name collate database_default,', ', case when ceiling(size/128.0) > 1000 then concat(cast(ceiling(size/128.0)/1024 as numeric(15,2)),' GB') else concat(ceiling(size/128.0),' MB')end,', Free: ',case when ceiling(size/128.0 - CAST(FILEPROPERTY(name, 'SpaceUsed') AS INT)/128.0) > 1000 then concat(cast(ceiling(size/128.0 - CAST(FILEPROPERTY(name, 'SpaceUsed') AS INT)/128.0)/1024 as numeric(15,2)),' GB') else concat(ceiling(size/128.0 - CAST(FILEPROPERTY(name, 'SpaceUsed') AS INT)/128.0) ,' MB') end)  as capacity FROM sys.database_files WHERE type IN (0,1) ORDER BY 1 DESC, 2; ";
                         using (var command = new SqlCommand(query, conn))
                         {
                             SqlConnectionStringBuilder connb = new SqlConnectionStringBuilder(conn.ConnectionString);
@@ -577,6 +576,7 @@ namespace SsmsVirtualFolders
                                     // The configuration item and separator are added only after
                                     // the query succeeds; on any exception the menu gets no
                                     // statistics and nothing is logged.
+                                    await JoinableTaskFactory.SwitchToMainThreadAsync();
                                     AddContextItemConfiguration(Items);
                                     while (reader.Read())
                                     {
@@ -596,7 +596,7 @@ namespace SsmsVirtualFolders
         }
         async Task AddContextMenuTableStatisticsAsync(TreeNode node, ToolStripItemCollection Items)
         {
-			await Task.Run(() =>
+			await Task.Run(async () =>
 			{
                 using (SqlConnection conn = _objectExplorerExtender.GetSqlConnection(node))
                 {
@@ -623,6 +623,7 @@ namespace SsmsVirtualFolders
                                 conn.Open();
                                 using (SqlDataReader reader = command.ExecuteReader())
                                 {
+                                    await JoinableTaskFactory.SwitchToMainThreadAsync();
                                     AddContextItemConfiguration(Items);
                                     while (reader.Read())
                                     {
@@ -816,9 +817,8 @@ namespace SsmsVirtualFolders
         {
             using (RalteVia ws = new RalteVia())
             {
-                // Options must already be set here; a call made before InitializeAsync assigns it
-                // throws a NullReferenceException.
-                string[] args = new string[] { "functionname", Functionname, "message", Message, "licensekey", Options.LicenseKey, "hostname", hostname, "ssms", ssmsversion, "app", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() };
+                // A call made before InitializeAsync assigns Options sends no licence key.
+                string[] args = new string[] { "functionname", Functionname, "message", Message, "licensekey", Options?.LicenseKey, "hostname", hostname, "ssms", ssmsversion, "app", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() };
                 if (ws != null)
                 {
                     try

@@ -19,6 +19,14 @@ namespace SsmsVirtualFolders.Tests
                 Assert.False(ssms.Options.Enabled);
                 Assert.True(ssms.Run(() => new[] { "DynamicVirtualFolder", "VirtualFolder", "Green", "Yellow" }.All(ssms.Tree.ImageList.Images.ContainsKey)));
             }
+            // Options that can't be read are reported at the first start, before the package holds any.
+            string unreadable = Ssms.Settings();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(unreadable, typeof(VirtualFolderOptions).FullName + ".json"), "{");
+            SsmsVirtualFoldersPackage.Options = null;
+            using (var ssms = new Ssms(unreadable))
+            {
+                Assert.Contains(ssms.Dialogs.Seen, s => s.StartsWith("Error:Initialize:VFP00x: "));
+            }
         }
 
         [Fact]

@@ -118,10 +118,15 @@ namespace SsmsVirtualFolders.Tests
             using (var ssms = Start(Ssms.Settings(new { Enabled = true })))
             {
                 TreeNode jobs = ssms.Expand("SQL Server Agent/Jobs");
+                // Regrouping after a new folder loads the job list again, over the connection the first load gave back.
+                ssms.NewFolder(jobs, "Backups", "%Backup%");
+                Assert.Equal(1, System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                    .Count(c => c.RemoteEndPoint.Port == _server.Port && c.State == System.Net.NetworkInformation.TcpState.Established));
                 Assert.Equal(new[] { "Index Maintenance" }, ssms.Children(ssms.Node("SQL Server Agent/Jobs/Disabled Jobs")));
                 Assert.Equal(new[] { "Sales-Distribution-Cleanup", "Sales-Publication-1" }, ssms.Children(ssms.Node("SQL Server Agent/Jobs/Replication Jobs")));
                 Assert.Equal(new[] { "4F1C-Subscription-Report" }, ssms.Children(ssms.Node("SQL Server Agent/Jobs/Reporting Services Jobs")));
-                Assert.Equal(new[] { "ETL Load Orders", "Nightly Backup" }, ssms.Children(jobs).Where(t => !t.Contains("Jobs") && !t.Contains("filter")));
+                Assert.Equal(new[] { "Nightly Backup" }, ssms.Children(ssms.Node("SQL Server Agent/Jobs/Backups")));
+                Assert.Equal(new[] { "ETL Load Orders" }, ssms.Children(jobs).Where(t => !t.Contains("Jobs") && !t.Contains("filter") && t != "Backups"));
             }
         }
 
@@ -132,7 +137,8 @@ namespace SsmsVirtualFolders.Tests
             {
                 ssms.Menu(ssms.Expand("Databases/Sales"));
                 Ssms.Until(() => ssms.MenuItems().Length > 4);
-                Assert.Equal(new[] { Constants.Product + " - Click here to Configure - DEMO LICENSE", "LOG : Sales_log, 8 MB, Free: 6 MB", "ROWS: Sales, 1.95 GB, Free: 450 MB" }, ssms.MenuItems().Skip(2));
+                Assert.Equal(new[] { Constants.Product + " - Click here to Configure - DEMO LICENSE", "LOG : Sales_log, 8 MB, Free: 6 MB", "ROWS: Sales, 1.95 GB, Free: 1.46 GB" }, ssms.MenuItems().Skip(2));
+                Assert.False(ssms.MenuItemAddedOffUiThread);
             }
         }
 
@@ -144,6 +150,7 @@ namespace SsmsVirtualFolders.Tests
                 ssms.Menu(ssms.Expand("Databases/Sales/Tables/dbo.Orders"));
                 Ssms.Until(() => ssms.MenuItems().Length > 3);
                 Assert.Equal("rowcount: 184000, TotalSpaceMB: 100, UsedSpaceMB: 98", ssms.MenuItems().Last());
+                Assert.False(ssms.MenuItemAddedOffUiThread);
             }
         }
 

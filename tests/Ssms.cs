@@ -21,6 +21,7 @@ namespace SsmsVirtualFolders.Tests
         private static readonly Control Ui = StartUiThread();
         public readonly Dialogs Dialogs = new Dialogs();
         public readonly ObjectExplorerForm Form;
+        public bool MenuItemAddedOffUiThread;
 
         public Ssms(string settingsFolder, string server = "127.0.0.1,1", Func<Form, bool> answer = null)
         {
@@ -28,6 +29,8 @@ namespace SsmsVirtualFolders.Tests
             Environment.SetEnvironmentVariable("VS_SETTINGS_DIR", settingsFolder);
             Form = Run(() => new ObjectExplorerForm(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog.json"), server, "sa", "StandIn"));
             Run(() => Form.Show());
+            // Each right-click makes a new menu; note any item added to it from another thread.
+            Run(() => Tree.ContextMenuStripChanged += (sender, e) => Tree.ContextMenuStrip.ItemAdded += (s, a) => MenuItemAddedOffUiThread |= Tree.InvokeRequired);
             Task load = Run(() => Form.LoadPackageAsync());
             Assert.True(load.Wait(30000), "the package did not load");
         }

@@ -85,7 +85,7 @@ namespace SqlServerStandIn
         public IEnumerable<Result> Run(string sql)
         {
             if (sql.IndexOf("sys.database_files", StringComparison.OrdinalIgnoreCase) >= 0)
-                return new[] { FileStatistics() };
+                return new[] { FileStatistics(sql) };
             if (sql.IndexOf("sys.allocation_units", StringComparison.OrdinalIgnoreCase) >= 0)
                 return new[] { TableStatistics() };
             _tokens = Tokenize(sql);
@@ -432,21 +432,24 @@ namespace SqlServerStandIn
         }
 
         // sys.database_files: "ROWS: name, size, Free: free" with SQL Server's arithmetic on 8 KB pages.
-        private Result FileStatistics()
+        // Over 1000 MB a figure takes " GB", divided by 1024 where the query's GB branch says so.
+        private Result FileStatistics(string sql)
         {
+            var divides = Regex.Matches(sql, @"then concat\((.*?),' GB'\)", RegexOptions.IgnoreCase).Cast<Match>().Select(m => m.Value.Contains("/1024")).ToList();
             var result = new Result { Columns = { ("type", 'T'), ("name", 'S'), ("capacity", 'S') } };
             var files = (_store.Database(_database)?["files"] ?? new JArray())
                 .Where(f => (int)f["type"] <= 1)
                 .OrderByDescending(f => (int)f["type"])
                 .ThenBy(f => (string)f["name"], StringComparer.OrdinalIgnoreCase);
+            string Capacity(decimal mb, bool divide) => mb <= 1000 ? mb + " MB"
+                : (divide ? Math.Round(mb / 1024, 2, MidpointRounding.AwayFromZero).ToString("0.00", CultureInfo.InvariantCulture) : mb.ToString()) + " GB";
             foreach (var file in files)
             {
                 int type = (int)file["type"];
                 decimal size = Math.Ceiling((long)file["size"] / 128m);
                 decimal free = Math.Ceiling((long)file["size"] / 128m - (long)file["used"] / 128m);
-                string capacity = size > 1000 ? Math.Round(size / 1024, 2, MidpointRounding.AwayFromZero).ToString("0.00", CultureInfo.InvariantCulture) + " GB" : size + " MB";
                 string name = (string)file["name"];
-                result.Rows.Add(new object[] { type, name, $"{(type == 0 ? "ROWS" : "LOG ")}: {name}, {capacity}, Free: {free} {(free > 1000 ? "GB" : "MB")}" });
+                result.Rows.Add(new object[] { type, name, $"{(type == 0 ? "ROWS" : "LOG ")}: {name}, {Capacity(size, divides[0])}, Free: {Capacity(free, divides[1])}" });
             }
             return result;
         }
