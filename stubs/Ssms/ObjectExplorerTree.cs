@@ -41,8 +41,8 @@ namespace SsmsStandIn
             ContextMenuStrip previous = ContextMenuStrip;
             var menu = new ContextMenuStrip();
             menu.Items.Add("Refresh");
-            // Items may arrive from a background task while the menu is open: lay it out again on
-            // the UI thread, as Mono doesn't resize an open menu by itself.
+            // Items may arrive once the menu is open (the add-in reads statistics in the background):
+            // lay it out again, as Mono doesn't resize an open menu by itself.
             menu.ItemAdded += (sender, e) =>
             {
                 if (menu.IsHandleCreated)
