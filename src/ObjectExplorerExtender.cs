@@ -26,7 +26,7 @@ namespace SsmsVirtualFolders
             get;
         }
         // Folders replaces its list when the stored folders arrive, so the current one is read each time.
-        private List<(string Item1, string Item2, string Item3, bool Item4, bool Item5, TreeNode Item6, string Item7)> _folders => Folders._folderList;
+        private List<(string folderName, string navigationContext, string match, bool shared, bool universal, TreeNode treeNode, string color)> _folders => Folders._folderList;
         public ObjectExplorerExtender(System.IServiceProvider package, VirtualFolderOptions options)
         {
             Package = package;
@@ -47,9 +47,10 @@ namespace SsmsVirtualFolders
                 case FolderGrouping.VirtualFolders:
                     // Lookup order sets precedence: a filter-folder match in this context wins
                     // first, then the agent job categories, then any folder rule for this context,
-                    // then a folder with Item5 set in any context. A miss from List.Find returns a
-                    // default tuple whose Item1 is null, which IsNullOrEmpty treats as no match.
-                    var folderName = _folders.Find(x => x.Item2 == navigationContext && x.Item1 == DynamicFolderNodeTag && ContainsLike(nodeText, x.Item3)).Item1;
+                    // then a universal folder in any context. A miss from List.Find returns a
+                    // default tuple whose folderName is null, which IsNullOrEmpty treats as no
+                    // match.
+                    var folderName = _folders.Find(x => x.navigationContext == navigationContext && x.folderName == DynamicFolderNodeTag && ContainsLike(nodeText, x.match)).folderName;
                     if (!string.IsNullOrEmpty(folderName)) return folderName;
 
                     // Job category folders are only considered for children of the Jobs folder or
@@ -60,11 +61,11 @@ namespace SsmsVirtualFolders
                         if (!string.IsNullOrEmpty(folderName)) return folderName;
                     }
 
-                    folderName = _folders.Find(x => x.Item2 == navigationContext && ContainsLike(nodeText, x.Item3)).Item1;
+                    folderName = _folders.Find(x => x.navigationContext == navigationContext && ContainsLike(nodeText, x.match)).folderName;
                     if (!string.IsNullOrEmpty(folderName)) return folderName;
 
                     //only show dynamic folder if no other rule applies
-                    folderName = _folders.Find(x => x.Item5 == true && ContainsLike(nodeText, x.Item3)).Item1;
+                    folderName = _folders.Find(x => x.universal == true && ContainsLike(nodeText, x.match)).folderName;
                     if (!string.IsNullOrEmpty(folderName)) return folderName;
 
                     // Under schema fallback the schema is worked out, but its value is not
@@ -104,7 +105,7 @@ namespace SsmsVirtualFolders
                     // Jobs are matched by display name against the job list loaded by Folders. A
                     // job in several categories lands in the first of: disabled, then report
                     // server, then replication.
-                    if (Folders._joblist.Exists(x => x.Item1 == node.Text && x.Item2 == 0))
+                    if (Folders._joblist.Exists(x => x.name == node.Text && x.enabled == 0))
                     {
                         virutalFolderName = "sqlagentjobsdisabled";
                         return virutalFolderName;
@@ -112,7 +113,7 @@ namespace SsmsVirtualFolders
                 }
 
                 if (Options.ShowSQLAgentJobsReportingServices) {
-                    if (Folders._joblist.Exists(x => x.Item1 == node.Text && x.Item3 == "Report Server"))
+                    if (Folders._joblist.Exists(x => x.name == node.Text && x.category == "Report Server"))
                     {
                         virutalFolderName = "sqlagentjobsreportserver";
                         return virutalFolderName;
@@ -121,7 +122,7 @@ namespace SsmsVirtualFolders
 
                 if (Options.ShowSQLAgentJobsReplication)
                 {
-                    if (Folders._joblist.Exists(x => x.Item1 == node.Text && x.Item3.Contains("REPL-")))
+                    if (Folders._joblist.Exists(x => x.name == node.Text && x.category.Contains("REPL-")))
                     {
                         virutalFolderName = "sqlagentjobsreplication";
                         return virutalFolderName;
@@ -459,16 +460,16 @@ namespace SsmsVirtualFolders
             {
                 //add the folders of the folder list into the object explorer node tree
                 int _count = 0;
-                // Sorting the tuples orders folders by name (Item1) first, so they are inserted in
+                // Sorting the tuples orders folders by folderName first, so they are inserted in
                 // alphabetical order.
                 _folders.Sort();
                 for (int i = 0; i < _folders.Count; i++)
                 {
-                    // Folders with Item5 set are created under every context, not just the
+                    // Universal folders are created under every context, not just the
                     // matching one.
-                    if (_folders[i].Item2 == navigationContext || _folders[i].Item5)
+                    if (_folders[i].navigationContext == navigationContext || _folders[i].universal)
                     {
-                        string folderName = _folders[i].Item1;
+                        string folderName = _folders[i].folderName;
                         if (!node.Nodes.ContainsKey(folderName))
                         {
                             VirtualFolderTreeNode virtualFolderTreeNode = new VirtualFolderTreeNode(node)
@@ -476,12 +477,12 @@ namespace SsmsVirtualFolders
                                 Name = folderName,
                                 Text = folderName,
                                 Tag = nodeTag,
-                                ImageKey = _folders[i].Item7,
-                                SelectedImageKey = _folders[i].Item7
+                                ImageKey = _folders[i].color,
+                                SelectedImageKey = _folders[i].color
                             };
                             // Registers the new tree node with Folders, so the folder list keeps a
                             // reference to the node that is currently live.
-                            Folders.AddOrUpdate(_folders[i].Item1, navigationContext, _folders[i].Item3, _folders[i].Item4, _folders[i].Item5, virtualFolderTreeNode, _folders[i].Item7);
+                            Folders.AddOrUpdate(_folders[i].folderName, navigationContext, _folders[i].match, _folders[i].shared, _folders[i].universal, virtualFolderTreeNode, _folders[i].color);
                             node.Nodes.Insert(Math.Min(Math.Max(folderNodeIndex++, 0), node.Nodes.Count), virtualFolderTreeNode);
                             _count++;
                         }
@@ -514,10 +515,10 @@ namespace SsmsVirtualFolders
                 //update text of dynamic folder prepending and appending %
                 //and updating folder list
                 string dynamicFolderName = DynamicFolderNodeTag;
-                var dynamicFilter = _folders.Find(x => x.Item2 == navigationContext && x.Item1 == DynamicFolderNodeTag);
-                // A default tuple from Find has a null Item3, so a filter with no entry for this
+                var dynamicFilter = _folders.Find(x => x.navigationContext == navigationContext && x.folderName == DynamicFolderNodeTag);
+                // A default tuple from Find has a null match, so a filter with no entry for this
                 // context is skipped.
-                if (node.Nodes.IndexOfKey(dynamicFolderName) >= 0 && dynamicFilter.Item3 != null)//prepend % at the beginning and end
+                if (node.Nodes.IndexOfKey(dynamicFolderName) >= 0 && dynamicFilter.match != null)//prepend % at the beginning and end
                 {
                     if (node.Nodes[dynamicFolderName].Text != null)
                     {
@@ -526,13 +527,13 @@ namespace SsmsVirtualFolders
                         // which matches any name containing "ORD". Empty text clears the pattern.
                         var text = node.Nodes[dynamicFolderName].Text.Replace("(Click here to filter)", "").Replace(" ", "");
                         if (!string.IsNullOrEmpty(text))
-                            if ("%" + text + "%" != dynamicFilter.Item3)
+                            if ("%" + text + "%" != dynamicFilter.match)
                             {
-                                Folders.AddOrUpdate(dynamicFilter.Item1, navigationContext, "%" + text + "%", true, false, dynamicFilter.Item6, "");
+                                Folders.AddOrUpdate(dynamicFilter.folderName, navigationContext, "%" + text + "%", true, false, dynamicFilter.treeNode, "");
                             }
                         if (string.IsNullOrEmpty(text))
                         {
-                            Folders.AddOrUpdate(dynamicFilter.Item1, navigationContext, "", true, false, dynamicFilter.Item6, "");
+                            Folders.AddOrUpdate(dynamicFilter.folderName, navigationContext, "", true, false, dynamicFilter.treeNode, "");
 
                         }
                     }
@@ -570,7 +571,7 @@ namespace SsmsVirtualFolders
                     }
                 }
                 else
-                    _folders.RemoveAll(x => x.Item1 == SQLAgentJobName);
+                    _folders.RemoveAll(x => x.folderName == SQLAgentJobName);
 
 
                 SQLAgentJobName = "sqlagentjobsreplication";
@@ -595,7 +596,7 @@ namespace SsmsVirtualFolders
                 }
 
                 else
-                    _folders.RemoveAll(x => x.Item1 == SQLAgentJobName);
+                    _folders.RemoveAll(x => x.folderName == SQLAgentJobName);
 
                 SQLAgentJobName = "sqlagentjobsreportserver";
                 //create folder for reporting services jobs
@@ -618,7 +619,7 @@ namespace SsmsVirtualFolders
                     }
                 }
                 else
-                    _folders.RemoveAll(x => x.Item1 == SQLAgentJobName);
+                    _folders.RemoveAll(x => x.folderName == SQLAgentJobName);
 
                 return _count;
             }
@@ -654,12 +655,12 @@ namespace SsmsVirtualFolders
 
             void _supressFilterFolder()
             {
-                _folders.RemoveAll(x => x.Item1 == DynamicFolderNodeTag);
+                _folders.RemoveAll(x => x.folderName == DynamicFolderNodeTag);
             }
 
             void _supressCategoryFolders()
             {
-                _folders.RemoveAll(x => IsSQLAgentJobVirtualFolder(x.Item1));
+                _folders.RemoveAll(x => IsSQLAgentJobVirtualFolder(x.folderName));
             }
             int _groupNodesToFolders()
             {
