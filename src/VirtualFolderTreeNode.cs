@@ -11,23 +11,23 @@ namespace SsmsVirtualFolders
     /// </summary>
     class VirtualFolderTreeNode : HierarchyTreeNode, INodeWithMenu, IServiceProvider, INodeWithEdit
     {
-        private object parent;
-        private ObjectExplorerExtender _e;
+        private object _parent;
+        private ObjectExplorerExtender _objectExplorerExtender;
 
-        public VirtualFolderTreeNode(object _parent)
+        public VirtualFolderTreeNode(object parent)
         {
-            parent = _parent;
+            _parent = parent;
         }
 
 
         /// <summary>
-        /// _e is needed only by Edit for dynamic folders. The one-argument constructor leaves it
-        /// null.
+        /// The extender is needed only by Edit for dynamic folders. The one-argument constructor
+        /// leaves it null.
         /// </summary>
-        public VirtualFolderTreeNode(object _parent, ObjectExplorerExtender _e)
+        public VirtualFolderTreeNode(object parent, ObjectExplorerExtender objectExplorerExtender)
         {
-            parent = _parent;
-            this._e = _e;
+            _parent = parent;
+            _objectExplorerExtender = objectExplorerExtender;
         }
 
         public override Icon Icon
@@ -35,9 +35,9 @@ namespace SsmsVirtualFolders
             get
             {
                 // Without an icon-capable parent, the node has no icon.
-                if (!(parent is INodeWithIcon simple))
+                if (!(_parent is INodeWithIcon iconNode))
                     return null;
-                return simple.Icon;
+                return iconNode.Icon;
             }
         }
 
@@ -45,9 +45,9 @@ namespace SsmsVirtualFolders
         {
             get
             {
-                if (!(parent is INodeWithIcon simple))
+                if (!(_parent is INodeWithIcon iconNode))
                     return null;
-                return simple.SelectedIcon;
+                return iconNode.SelectedIcon;
             }
         }
 
@@ -62,7 +62,7 @@ namespace SsmsVirtualFolders
             get
             {
                 // Falls back to 0 when the parent is null or has no icon state.
-                return parent == null ? 0 : !(parent is INodeWithIcon) ? 0 : (parent as INodeWithIcon).State;
+                return _parent == null ? 0 : !(_parent is INodeWithIcon) ? 0 : (_parent as INodeWithIcon).State;
             }
         }
 
@@ -72,35 +72,34 @@ namespace SsmsVirtualFolders
         {
             // The public GetService forwards to the parent. The explicit IServiceProvider
             // implementation below returns this node instead.
-            return parent == null ? null : !(parent is IServiceProvider) ? null : (parent as IServiceProvider).GetService(serviceType);
+            return _parent == null ? null : !(_parent is IServiceProvider) ? null : (_parent as IServiceProvider).GetService(serviceType);
         }
 
         public void DoDefaultAction()
         {
-            if (!(parent is INodeWithMenu simple))
+            if (!(_parent is INodeWithMenu menuNode))
                 return;
-            simple.DoDefaultAction();
+            menuNode.DoDefaultAction();
         }
 
         public void ShowContextMenu(Point screenPos)
         {
-            if (!(parent is INodeWithMenu simple))
+            if (!(_parent is INodeWithMenu menuNode))
                 return;
-            simple.ShowContextMenu(screenPos);
+            menuNode.ShowContextMenu(screenPos);
         }
 
         void INodeWithEdit.Edit(string newLabel)
         {
             // If the label is unchanged, neither the text nor the node order is touched.
             if (Text == newLabel) return;
-            // Only nodes named "dynamicfolder" accept a rename. Other labels are left as they
-            // were.
-            if (Name == "dynamicfolder")
+            // Only the filter folder accepts a rename. Other labels are left as they were.
+            if (Name == ObjectExplorerExtender.DynamicFolderNodeTag)
             {
                 // The suffix is added back so that the renamed node still reads as a filter entry,
                 // and siblings are then reordered around it.
                 Text = newLabel + " (Click here to filter)";
-                _e.ReorganizeNodes(Parent, this, true);
+                _objectExplorerExtender.ReorganizeNodes(Parent, this, true);
             }
 
         }
