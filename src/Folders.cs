@@ -41,8 +41,7 @@ namespace SsmsVirtualFolders
 
         private SqlConnection retrieveFolderConnection()
         {
-            var con = new SqlConnection(_options.FolderStorageConnectionString);
-            return con;
+            return new SqlConnection(_options.FolderStorageConnectionString);
         }
 
         private async Task retrieveFoldersAsync()
@@ -88,12 +87,12 @@ namespace SsmsVirtualFolders
                         SqlDataAdapter da = new SqlDataAdapter();
                         // Only shared rows and this machine's own rows are loaded. DISTINCT
                         // collapses copies that are identical in every selected column.
-                        SqlCommand insertCommand = new SqlCommand(
+                        SqlCommand selectCommand = new SqlCommand(
                             string.Format("SELECT DISTINCT foldername, navigationContext, match, shared, universal, color from {0} WHERE shared=1 OR hostname=HOST_NAME()", _options.FolderStorageTable), conn)
                         {
                             CommandTimeout = 30
                         };
-                        da.SelectCommand = insertCommand;
+                        da.SelectCommand = selectCommand;
 
                         _foldersDS = new DataSet();
                         da.Fill(_foldersDS, "folders");
@@ -101,7 +100,7 @@ namespace SsmsVirtualFolders
                         // Closing here while the DataSet is still in use is fine, because Fill has
                         // already buffered all rows.
                         conn.Close();
-                        insertCommand.Dispose();
+                        selectCommand.Dispose();
                         cmd.Dispose();
 
                         // Each loaded row gets a fresh TreeNode named and labelled with the folder
@@ -156,11 +155,11 @@ namespace SsmsVirtualFolders
                 if (conn.State == ConnectionState.Open)
                 {
                     SqlDataAdapter da = new SqlDataAdapter();
-                    SqlCommand insertCommand = new SqlCommand("EXEC sp_help_job", conn)
+                    SqlCommand selectCommand = new SqlCommand("EXEC sp_help_job", conn)
                     {
                         CommandTimeout = 30
                     };
-                    da.SelectCommand = insertCommand;
+                    da.SelectCommand = selectCommand;
 
                     try
                     {
@@ -227,7 +226,7 @@ namespace SsmsVirtualFolders
                         // These four names are skipped, so entries under them in the list are
                         // never written. They are still counted as present when deleteRows is
                         // computed, so matching rows in the table survive.
-                        foreach (var folder in folderList.Where(p => p.folderName != "dynamicfolder" &&
+                        foreach (var folder in folderList.Where(p => p.folderName != ObjectExplorerExtender.DynamicFolderNodeTag &&
                             p.folderName != "sqlagentjobsdisabled" &&
                             p.folderName != "sqlagentjobsreplication" &&
                             p.folderName != "sqlagentjobsreportserver"))
@@ -345,8 +344,7 @@ namespace SsmsVirtualFolders
             // The name is compared without regard to case. A universal folder matches any
             // navigation context. The result is the first match in list order, or -1 if there is
             // none.
-            var fldIndex = _folderList.FindIndex(x => x.folderName.ToUpper() == folderName.ToUpper() && (x.navigationContext == navigationContext || x.universal));
-            return fldIndex;
+            return _folderList.FindIndex(x => x.folderName.ToUpper() == folderName.ToUpper() && (x.navigationContext == navigationContext || x.universal));
         }
 
         public (string folderName, string navigationContext, string match, bool shared, bool universal, TreeNode treeNode, string color) getFolder(string folderName, string navigationContext)
@@ -393,11 +391,11 @@ namespace SsmsVirtualFolders
                 navigationContext = objectExplorerExtender.GetNavigationContext(node.Parent);
             }
 
-            var fld = new FolderDialog(navigationContext, node, this, objectExplorerExtender.IsDemoLicense());
-            var result =  fld.ShowDialog();
+            var dialog = new FolderDialog(navigationContext, node, this, objectExplorerExtender.IsDemoLicense());
+            var result =  dialog.ShowDialog();
             if (result == DialogResult.OK)
             {
-                AddOrUpdate(fld.FolderName, navigationContext, fld.Match, fld.Shared, fld.Universal, node, fld.Color);
+                AddOrUpdate(dialog.FolderName, navigationContext, dialog.Match, dialog.Shared, dialog.Universal, node, dialog.Color);
 
                 SaveToDB();
             }
@@ -413,26 +411,26 @@ namespace SsmsVirtualFolders
             }
 
             string nodeName = node.Name;
-            var fld = new FolderDialog(navigationContext, node, this, objectExplorerExtender.IsDemoLicense());
-            var result = fld.ShowDialog();
+            var dialog = new FolderDialog(navigationContext, node, this, objectExplorerExtender.IsDemoLicense());
+            var result = dialog.ShowDialog();
             if (result == DialogResult.OK)
             {
                 // The node is renamed and recoloured only when the dialog reports a change.
                 // AddOrUpdate then runs in either case.
-                if (fld.HasChanged)
+                if (dialog.HasChanged)
                 {
                     // Remove uses the old node name with an exact, case-sensitive comparison. It
                     // also drops universal entries with that name from every context before the
                     // renamed entry is added again.
                     Remove(nodeName, navigationContext);
 
-                    node.Text = fld.FolderName;
-                    node.Name = fld.FolderName;
-                    node.ImageKey = fld.Color;
-                    node.SelectedImageKey = fld.Color;
+                    node.Text = dialog.FolderName;
+                    node.Name = dialog.FolderName;
+                    node.ImageKey = dialog.Color;
+                    node.SelectedImageKey = dialog.Color;
 
                 }
-                AddOrUpdate(fld.FolderName, navigationContext, fld.Match, fld.Shared, fld.Universal, node, fld.Color);
+                AddOrUpdate(dialog.FolderName, navigationContext, dialog.Match, dialog.Shared, dialog.Universal, node, dialog.Color);
 
                 SaveToDB();
             }
