@@ -57,7 +57,7 @@ namespace SsmsVirtualFolders
                     // of one of its category folders, so other nodes never land in them.
                     if (node.Parent != null && (IsSQLAgentJobFolder(node.Parent) || IsSQLAgentJobVirtualFolder(node.Parent)))
                     {
-                        folderName = _SQLAgentJobVirutalFolderName();
+                        folderName = _SQLAgentJobVirtualFolderName();
                         if (!string.IsNullOrEmpty(folderName)) return folderName;
                     }
 
@@ -77,10 +77,10 @@ namespace SsmsVirtualFolders
                         // A null result means the node is not grouped and so stays directly under
                         // the parent.
                         if (schema == null) return null;
-                        var count = schema.IndexOf('.');
-                        if (count != -1)
+                        var dotIndex = schema.IndexOf('.');
+                        if (dotIndex != -1)
                         {
-                            schema = schema.Substring(0, count);
+                            schema = schema.Substring(0, dotIndex);
                         }
                         else return null;
                     }
@@ -97,9 +97,8 @@ namespace SsmsVirtualFolders
             }
             return null;
 
-            string _SQLAgentJobVirutalFolderName()
+            string _SQLAgentJobVirtualFolderName()
             {
-                string virutalFolderName = "";
                 if (Options.ShowSQLAgentJobsDisabled)
                 {
                     // Jobs are matched by display name against the job list loaded by Folders. A
@@ -107,16 +106,14 @@ namespace SsmsVirtualFolders
                     // server, then replication.
                     if (Folders._joblist.Exists(x => x.name == node.Text && x.enabled == 0))
                     {
-                        virutalFolderName = "sqlagentjobsdisabled";
-                        return virutalFolderName;
+                        return "sqlagentjobsdisabled";
                     }
                 }
 
                 if (Options.ShowSQLAgentJobsReportingServices) {
                     if (Folders._joblist.Exists(x => x.name == node.Text && x.category == "Report Server"))
                     {
-                        virutalFolderName = "sqlagentjobsreportserver";
-                        return virutalFolderName;
+                        return "sqlagentjobsreportserver";
                     }
                 }
 
@@ -124,12 +121,11 @@ namespace SsmsVirtualFolders
                 {
                     if (Folders._joblist.Exists(x => x.name == node.Text && x.category.Contains("REPL-")))
                     {
-                        virutalFolderName = "sqlagentjobsreplication";
-                        return virutalFolderName;
+                        return "sqlagentjobsreplication";
                     }
                 }
 
-                return virutalFolderName;
+                return "";
             }
         }
 
@@ -430,20 +426,20 @@ namespace SsmsVirtualFolders
             if (Options.ShowDynamicFilter )
             {
                 // When the filter folder is shown, later folders are inserted after it, because
-                // _createFolder returns the advanced index.
-                folderNodeIndex = _createFolder();
+                // _createFilterFolder returns the advanced index.
+                folderNodeIndex = _createFilterFolder();
                 _updateFilterFolder();
             }
             else
             {
-                _supressFilterFolder();
+                _suppressFilterFolder();
             }
             if (IsSQLAgentJobFolder(node))
             {
                 if (Options.ShowSQLAgentJobsDisabled || Options.ShowSQLAgentJobsReplication || Options.ShowSQLAgentJobsReportingServices)
                     nodesCount = _createCategoryFolders();
                 else
-                    _supressCategoryFolders();
+                    _suppressCategoryFolders();
             }
             // Folders have to exist before grouping, since _groupNodesToFolders indexes
             // node.Nodes[foldername] directly.
@@ -490,22 +486,21 @@ namespace SsmsVirtualFolders
                 }
                 return _count;
             }
-            int _createFolder()
+            int _createFilterFolder()
             {
                 //add filter folder into object explorer node tree
-                string folderName = DynamicFolderNodeTag;
-                if (!node.Nodes.ContainsKey(folderName))
+                if (!node.Nodes.ContainsKey(DynamicFolderNodeTag))
                 {
                     VirtualFolderTreeNode virtualFolderTreeNode = new VirtualFolderTreeNode(node, this)
                     {
-                        Name = folderName,
+                        Name = DynamicFolderNodeTag,
                         Text = "(Click here to filter)",
-                        Tag = navigationContext + "/dynamicfolder",
+                        Tag = navigationContext + "/" + DynamicFolderNodeTag,
                         ImageKey = "DynamicVirtualFolder",
                         SelectedImageKey = "DynamicVirtualFolder"
                     };
 
-                    Folders.AddOrUpdate(folderName, navigationContext, virtualFolderTreeNode.Text, true, false, virtualFolderTreeNode, "");
+                    Folders.AddOrUpdate(DynamicFolderNodeTag, navigationContext, virtualFolderTreeNode.Text, true, false, virtualFolderTreeNode, "");
                     node.Nodes.Insert(Math.Min(Math.Max(folderNodeIndex++, 0), node.Nodes.Count), virtualFolderTreeNode);
                 }
                 return folderNodeIndex;
@@ -514,18 +509,17 @@ namespace SsmsVirtualFolders
             {
                 //update text of dynamic folder prepending and appending %
                 //and updating folder list
-                string dynamicFolderName = DynamicFolderNodeTag;
                 var dynamicFilter = _folders.Find(x => x.navigationContext == navigationContext && x.folderName == DynamicFolderNodeTag);
                 // A default tuple from Find has a null match, so a filter with no entry for this
                 // context is skipped.
-                if (node.Nodes.IndexOfKey(dynamicFolderName) >= 0 && dynamicFilter.match != null)//prepend % at the beginning and end
+                if (node.Nodes.IndexOfKey(DynamicFolderNodeTag) >= 0 && dynamicFilter.match != null)//prepend % at the beginning and end
                 {
-                    if (node.Nodes[dynamicFolderName].Text != null)
+                    if (node.Nodes[DynamicFolderNodeTag].Text != null)
                     {
                         // The typed filter is normalised by stripping the placeholder text and all
                         // spaces, then wrapped in %...%. For example " ord " becomes "%ord%",
                         // which matches any name containing "ORD". Empty text clears the pattern.
-                        var text = node.Nodes[dynamicFolderName].Text.Replace("(Click here to filter)", "").Replace(" ", "");
+                        var text = node.Nodes[DynamicFolderNodeTag].Text.Replace("(Click here to filter)", "").Replace(" ", "");
                         if (!string.IsNullOrEmpty(text))
                             if ("%" + text + "%" != dynamicFilter.match)
                             {
@@ -653,12 +647,12 @@ namespace SsmsVirtualFolders
                 return _count;
             }
 
-            void _supressFilterFolder()
+            void _suppressFilterFolder()
             {
                 _folders.RemoveAll(x => x.folderName == DynamicFolderNodeTag);
             }
 
-            void _supressCategoryFolders()
+            void _suppressCategoryFolders()
             {
                 _folders.RemoveAll(x => IsSQLAgentJobVirtualFolder(x.folderName));
             }
