@@ -21,8 +21,6 @@ using Microsoft.VisualStudio.Shell.Interop;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SsmsVirtualFolders.com.fenrozo.ws;
-using Microsoft.VisualStudio.Shell;
-using Microsoft.VisualStudio.Shell.Interop;
 using Task = System.Threading.Tasks.Task;
 
 namespace SsmsVirtualFolders
@@ -68,20 +66,20 @@ namespace SsmsVirtualFolders
             if (IsVirtualFolder(node) || IsDynamicFolder(node))
                 return false;
 
-            // Check the navigation context to determine if this is a draggable object type
-            string navigationContext = _objectExplorerExtender.GetNodeUrnPath(node);
+            // Check the URN path to determine if this is a draggable object type
+            string urnPath = _objectExplorerExtender.GetNodeUrnPath(node);
 
-            if (string.IsNullOrEmpty(navigationContext)) return false;
+            if (string.IsNullOrEmpty(urnPath)) return false;
 
             // Allow dragging of these object types
-            return navigationContext == "Server/Database/Table" ||
-                   navigationContext == "Server/Database/View" ||
-                   navigationContext == "Server/Database/Synonym" ||
-                   navigationContext == "Server/Database/StoredProcedure" ||
-                   navigationContext == "Server/Database/UserDefinedFunction" ||
-                   navigationContext == "Server/JobServer/Job" ||
-                   navigationContext == "Server/Login" ||
-                   (navigationContext == "Server/Database"); // For database-level virtual folders
+            return urnPath == "Server/Database/Table" ||
+                   urnPath == "Server/Database/View" ||
+                   urnPath == "Server/Database/Synonym" ||
+                   urnPath == "Server/Database/StoredProcedure" ||
+                   urnPath == "Server/Database/UserDefinedFunction" ||
+                   urnPath == "Server/JobServer/Job" ||
+                   urnPath == "Server/Login" ||
+                   (urnPath == "Server/Database"); // For database-level virtual folders
         }
 
         private void MoveNodeToVirtualFolder(TreeNode draggedNode, TreeNode virtualFolderNode)
@@ -95,13 +93,13 @@ namespace SsmsVirtualFolders
 
                 // getFolder returns an empty name when no folder matches this text and context,
                 // and that sends the drop down the create-new branch below.
-                var (foldername, _, folders, enabled, dynamic, _, color) =
+                var (foldername, _, match, shared, universal, _, color) =
                     _objectExplorerExtender.Folders.getFolder(folder, navigationcontext);
 
                 if (!string.IsNullOrEmpty(foldername))
                 {
                     // Update existing virtual folder
-                    string patterns = folders;
+                    string patterns = match;
 
                     if (string.IsNullOrEmpty(patterns))
                     {
@@ -120,7 +118,7 @@ namespace SsmsVirtualFolders
                     }
 
                     _objectExplorerExtender.Folders.AddOrUpdate(folder, navigationcontext, patterns,
-                        enabled, dynamic, virtualFolderNode, color);
+                        shared, universal, virtualFolderNode, color);
                 }
                 else
                 {
@@ -227,11 +225,11 @@ namespace SsmsVirtualFolders
                     switch (fileversion.FileMajorPart)
                     {
                         case 21:
-                            ObjectExplorerExtender ooe = new ObjectExplorerExtender(this, Options);
+                            ObjectExplorerExtender extender = new ObjectExplorerExtender(this, Options);
                             // A constructor never returns null, so this log line cannot run; a
                             // failing constructor is caught by the catch below instead.
-                            if (ooe == null) { LogUsage("ObjectExplorerExtender extender = new ObjectExplorerExtender(this, Options) returns null", nameof(GetObjectExplorerExtender), "VFP01a");}
-                            return ooe;
+                            if (extender == null) { LogUsage("ObjectExplorerExtender extender = new ObjectExplorerExtender(this, Options) returns null", nameof(GetObjectExplorerExtender), "VFP01a");}
+                            return extender;
                         default:
                             MessageBox.Show(String.Format("This version of {0} only works for SSMS v21.x. Your version is v{1}.{2}", Constants.Product, fileversion.FileMajorPart, fileversion.FileMinorPart), "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             LogUsage(String.Format("This version of {0} only works for SSMS v21.x. Your version is v{1}.{2}", Constants.Product, fileversion.FileMajorPart, fileversion.FileMinorPart), nameof(GetObjectExplorerExtender), "VFP01b");
@@ -452,12 +450,12 @@ namespace SsmsVirtualFolders
             {
                 return;
             }
-            string navigationcontext = _objectExplorerExtender.GetNodeUrnPath(selectedNode);
-            if (!string.IsNullOrEmpty(navigationcontext))
+            string urnPath = _objectExplorerExtender.GetNodeUrnPath(selectedNode);
+            if (!string.IsNullOrEmpty(urnPath))
             {
                 // Folder-level contexts get folder commands, object contexts get statistics or
                 // nothing, and the agent job contexts get only the configuration item.
-                switch (navigationcontext)
+                switch (urnPath)
                 {
                     case "Server/JobServer/AlertsFolder":
                     case "Server/LoginsFolder":
@@ -616,9 +614,9 @@ namespace SsmsVirtualFolders
                             // find a database in the navigation context.
                             if (node.Parent != null && node.Parent.Parent != null)
                             {
-                                string dbnode = getDatabaseName(node);
+                                string databaseName = getDatabaseName(node);
                                 SqlConnectionStringBuilder connb = new SqlConnectionStringBuilder(conn.ConnectionString);
-                                connb.InitialCatalog = dbnode;
+                                connb.InitialCatalog = databaseName;
                                 conn.ConnectionString = connb.ConnectionString;
                                 conn.Open();
                                 using (SqlDataReader reader = command.ExecuteReader())
@@ -689,8 +687,8 @@ namespace SsmsVirtualFolders
             string DatabaseName = "";
             if (items != null && items.Length >= 2 && items[1].Contains("Database[@Name="))
             {
-                string[] collectionname = items[1].Split(new Char[] { '\'' });
-                if (collectionname.Length >= 3) { DatabaseName = collectionname[1]; }
+                string[] nameParts = items[1].Split(new Char[] { '\'' });
+                if (nameParts.Length >= 3) { DatabaseName = nameParts[1]; }
             }
             return DatabaseName;
         }
@@ -711,13 +709,13 @@ namespace SsmsVirtualFolders
             {
                 if (!IsVirtualFolder(node))
                 {
-                    // Get navigation context
-                    string navigationcontext = _objectExplorerExtender.GetNodeUrnPath(node);
+                    // Get URN path
+                    string urnPath = _objectExplorerExtender.GetNodeUrnPath(node);
                     // Reorganize tree nodes
-                    if (!string.IsNullOrEmpty(navigationcontext))
+                    if (!string.IsNullOrEmpty(urnPath))
                     {
 
-                        switch (navigationcontext)
+                        switch (urnPath)
                         {
                             case "Server/JobServer/AlertsFolder":
                             case "Server/LoginsFolder":
@@ -783,29 +781,29 @@ namespace SsmsVirtualFolders
         static string GetLogInfo()
         {
             string assemblypath = Environment.CurrentDirectory;
-            FileVersionInfo fv1 = null;
-            FileVersionInfo fv2 = null;
+            FileVersionInfo ssms19Version = null;
+            FileVersionInfo addInVersion = null;
             // The extension folder is found from the working directory by replacing \IDE\BIN. This
             // works only when the host starts from that folder.
             assemblypath = assemblypath.Replace(@"\IDE\BIN", @"\extensions");
             if (File.Exists(assemblypath + "\\SsmsVirtualFolders.Ssms19.dll"))
             {
-                fv1 = FileVersionInfo.GetVersionInfo(assemblypath + @"\SsmsVirtualFolders.Ssms19.dll");
+                ssms19Version = FileVersionInfo.GetVersionInfo(assemblypath + @"\SsmsVirtualFolders.Ssms19.dll");
             }
             if (File.Exists(assemblypath + "\\SsmsVirtualFolders.dll"))
             {
-                fv2 = FileVersionInfo.GetVersionInfo(assemblypath + @"\SsmsVirtualFolders.dll");
+                addInVersion = FileVersionInfo.GetVersionInfo(assemblypath + @"\SsmsVirtualFolders.dll");
             }
             string info = "";
-            if (fv1 != null)
+            if (ssms19Version != null)
             {
-                info += String.Format("SsmsVirtualFolders.Ssms19.dll({0}) ", fv1.FileVersion.ToString());
+                info += String.Format("SsmsVirtualFolders.Ssms19.dll({0}) ", ssms19Version.FileVersion);
             }
-            if (fv2 != null)
+            if (addInVersion != null)
             {
-                info += String.Format("SsmsVirtualFolders.dll({0}) ", fv2.FileVersion.ToString());
+                info += String.Format("SsmsVirtualFolders.dll({0}) ", addInVersion.FileVersion);
             }
-            return String.Format("Product {0}, Versions {1}", Constants.ActiveProduct.ToString(), info);
+            return String.Format("Product {0}, Versions {1}", Constants.ActiveProduct, info);
         }
 
         /// <summary>
@@ -845,7 +843,7 @@ namespace SsmsVirtualFolders
             if (log == null)
             { return; }
             // The HRESULT from the log call is ignored.
-            int hr = log.LogEntryGuid((UInt32)entryType, this.ToString(), message, PackageGuid);
+            log.LogEntryGuid((UInt32)entryType, this.ToString(), message, PackageGuid);
         }
 
         private void ValidateLicense()
