@@ -27,7 +27,7 @@ namespace SsmsVirtualFolders
 {
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [InstalledProductRegistration("#110", "#112", "1.0", IconResourceID = 400)]
-    [Guid("11AAA4B1-5220-451E-92E2-771DBB7C441E")]
+    [Guid(PackageGuidString)]
     [ProvideAutoLoad("{E80EF1CB-6D64-4609-8FAA-FEACFD3BC89F}", PackageAutoLoadFlags.BackgroundLoad)]
     [ProvideOptionPage(typeof(VirtualFolderOptions), "SQL Server Object Explorer", "Virtual Folders", 114, 116, true)]
     public sealed class SsmsVirtualFoldersPackage : AsyncPackage
